@@ -1,0 +1,18 @@
+using System;
+using FluentNHibernate.Conventions;
+using FluentNHibernate.Conventions.Inspections;
+using FluentNHibernate.Conventions.Instances;
+using NHibernate.UserTypes;
+
+namespace DaldeLia.Nhib
+{
+	public class SymbolEnumerationTypeConvention : IUserTypeConvention
+	{
+		static readonly Type OpenType = typeof(SymbolEnumerationType<>);
+
+		public void Apply(IPropertyInstance instance)
+		{
+			instance.CustomType(OpenType.MakeGenericType(instance.Property.PropertyType));
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using FluentNHibernate.Conventions;
+
+namespace DaldeLia.Nhib
+{
+	public class TimeZoneInfoTypeConvention : UserTypeConvention<TimeZoneInfoType>
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace DaldeLia.Nhib.MigratorFoo
+{
+    public interface IMigrationGenerator
+    {
+        MigrationScript GenerateMigration();
+    }
+}

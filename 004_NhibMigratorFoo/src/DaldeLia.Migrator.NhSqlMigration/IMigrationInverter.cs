@@ -1,0 +1,7 @@
+namespace DaldeLia.Nhib.MigratorFoo
+{
+    public interface IMigrationInverter
+    {
+        string InvertCommand(string script);
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Text;
+using log4net;
+using NHibernate.Cfg;
+using NHibernate.Tool.hbm2ddl;
+
+namespace DaldeLia.Nhib.MigratorFoo
+{
+    public class MigrationGenerator : IMigrationGenerator
+    {
+        public Configuration Config { get; set; }
+        public IMigrationInverter MigrationInverter { get; set; }
+        private readonly ILog _log = LogManager.GetLogger("MigratorFoo");
+
+        public MigrationGenerator()
+        {
+            MigrationInverter = new SimpleMigrationInverter();
+        }
+
+        public MigrationScript GenerateMigration()
+        {
+            if (Config == null)
+            {
+                _log.Error("No configuration set");
+                throw new InvalidOperationException("No database configurations found.");
+            }
+
+            var script = new SchemaUpdate(Config);
+
+            var schemaBuilder = new StringBuilder();
+            var downBuilder = new StringBuilder();
+
+            script.Execute(
+                           s =>
+                           {
+                               _log.Info("Up Script Part: " + Environment.NewLine + s);
+
+                               // add command to up script
+                               schemaBuilder.Append(s + ";");
+
+                               var downCommand = MigrationInverter.InvertCommand(s);
+
+                               _log.Info("Down Script Part: " + Environment.NewLine + downCommand);
+
+                               // add reverse command to the front of the down script so the order is reversed
+                               downBuilder.Insert(0, downCommand);
+                           },
+                           false);
+
+            var migration = new MigrationScript
+            {
+                UpScript = schemaBuilder.ToString(),
+                DownScript = downBuilder.ToString()
+            };
+
+            return migration;
+        }
+    }
+}
