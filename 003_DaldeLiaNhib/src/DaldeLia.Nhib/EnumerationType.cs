@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using DaldeLia.Core;
 using NHibernate.Dialect;
 using NHibernate.Engine;
@@ -14,7 +15,7 @@ namespace DaldeLia.Nhib
 		{
 		}
 
-		public override object Get(IDataReader rs, int index)
+		public override object Get(DbDataReader rs, int index, ISessionImplementor session)
 		{
 			object temp = rs[index];
 
@@ -23,11 +24,11 @@ namespace DaldeLia.Nhib
 			return EnumerationBase<T, int>.FromValue(enumOrdinal);
 		}
 
-		public override object Get(IDataReader rs, string name)
+		public override object Get(DbDataReader rs, string name, ISessionImplementor session)
 		{
 			int index = rs.GetOrdinal(name);
 
-			return Get(rs, index);
+			return Get(rs, index, session);
 		}
 
 		public override Type ReturnedClass
@@ -45,7 +46,7 @@ namespace DaldeLia.Nhib
 			get { return "Enumeration"; }
 		}
 
-		public override void Set(IDbCommand cmd, object value, int index)
+		public override void Set(DbCommand cmd, object value, int index, ISessionImplementor session)
 		{
 			var parm = (IDataParameter) cmd.Parameters[index];
 			var val = (Enumeration<T>) value;

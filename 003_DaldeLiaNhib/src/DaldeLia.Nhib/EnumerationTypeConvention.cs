@@ -1,5 +1,6 @@
 using System;
 using FluentNHibernate.Conventions;
+using FluentNHibernate.Conventions.AcceptanceCriteria;
 using FluentNHibernate.Conventions.Inspections;
 using FluentNHibernate.Conventions.Instances;
 using DaldeLia.Core;
@@ -14,6 +15,11 @@ namespace DaldeLia.Nhib
 		public void Apply(IPropertyInstance instance)
 		{
 			instance.CustomType(OpenType.MakeGenericType(instance.Property.PropertyType));
+		}
+
+		public void Accept(IAcceptanceCriteria<IPropertyInspector> criteria)
+		{
+			criteria.Expect(x => x.Property.PropertyType.IsOfGenericBaseType(typeof(Enumeration<>)));
 		}
 	}
 }

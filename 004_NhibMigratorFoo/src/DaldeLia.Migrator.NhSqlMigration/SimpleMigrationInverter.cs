@@ -2,7 +2,6 @@ using System;
 using System.Text.RegularExpressions;
 
 using DaldeLia.Core;
-using NHibernate.Cfg;
 
 namespace DaldeLia.Nhib.MigratorFoo
 {

@@ -3,6 +3,7 @@ using System.Text;
 using log4net;
 using NHibernate.Cfg;
 using NHibernate.Tool.hbm2ddl;
+using Environment = System.Environment;
 
 namespace DaldeLia.Nhib.MigratorFoo
 {

@@ -4,11 +4,12 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using DaldeLia.Data.SqlServer;
+using DaldeLia.SqlServer;
 using log4net;
 using NHibernate;
 using NHibernate.Cfg;
 using NHibernate.Context;
+using Environment = System.Environment;
 
 namespace DaldeLia.Nhib.MigratorFoo
 {
