@@ -65,7 +65,7 @@ namespace DaldeLia.Nhib.MigratorFoo
             var defaultPathString = buildConfigPathWithToken.Replace("{config}", defaultConfig);
 
             // find the non directory part of the path
-            var fileName = buildConfigPathWithToken.Split('\\').LastOrDefault();
+            var fileName = buildConfigPathWithToken.Split('\\', '/').LastOrDefault();
 
             if (fileName is null)
             {

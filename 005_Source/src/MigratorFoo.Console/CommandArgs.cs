@@ -75,7 +75,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
 
             var inputs = new CommandArgs
             {
-                ConfigPath = ToLower(commandArgs.FirstOrDefault(x => x.Key == ConfigPathCommand).Value),
+                ConfigPath = commandArgs.FirstOrDefault(x => x.Key == ConfigPathCommand).Value,
                 Target = ToLower(commandArgs.FirstOrDefault(x => x.Key == TargetCommand).Value),
                 Pretend = commandArgs.ContainsKey(PretendCommand),
                 ConfigName = ToLower(commandArgs.FirstOrDefault(x => x.Key == ConfigNameCommand).Value),

@@ -72,6 +72,7 @@ namespace DaldeLia.Nhib.MigratorFoo
         {
             get
             {
+                this.EnsureFolders();
                 var pendingMigrations = this.GetPendingMigrations();
                 return pendingMigrations.Count() > 0;
             }
@@ -303,7 +304,7 @@ namespace DaldeLia.Nhib.MigratorFoo
 
         public void SetActiveDbConfig(string dbConfigName)
         {
-            var config = this.DbConfigs.FirstOrDefault(x => x.Name == dbConfigName);
+            var config = this.DbConfigs.FirstOrDefault(x => string.Equals(x.Name, dbConfigName, StringComparison.OrdinalIgnoreCase));
             if (config == null)
             {
                 throw new ArgumentOutOfRangeException("dbConfigName", dbConfigName, "Unknown dbConfigName key.");

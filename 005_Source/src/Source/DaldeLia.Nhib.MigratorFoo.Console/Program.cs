@@ -15,8 +15,8 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
 
         private static FileInfo FindFirstMigratorFooConfig()
         {
-            string s =Directory.GetFiles(".\\", "*.migratorfoo")
-                .Concat(Directory.GetFiles(".\\", "migratorfoo.xml"))
+            string s =Directory.GetFiles(".", "*.migratorfoo")
+                .Concat(Directory.GetFiles(".", "migratorfoo.xml"))
                 .FirstOrDefault();
             return s != null ? new FileInfo(s) : null;
         }
