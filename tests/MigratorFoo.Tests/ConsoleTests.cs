@@ -29,6 +29,8 @@ namespace MigratorFoo.Tests
         public void Dispose()
         {
             _standIn?.Kill();
+            _standIn?.WaitForExit();
+            Directory.Delete(_folder, true);
         }
 
         private static void WriteConfig(string folder, string assembly)
