@@ -103,6 +103,11 @@ namespace MigratorFoo.Tests
             }
         }
 
+        private List<string> Example(string sql)
+        {
+            return Query(Path.Combine(_db, "MigratorFooExample.db"), sql);
+        }
+
         private List<string> Tables(string database = "MigratorFooExample")
         {
             return Query(Path.Combine(_db, database + ".db"), "select name from sqlite_master where type = 'table' and name <> 'SchemaVersion' order by name");
@@ -174,7 +179,7 @@ namespace MigratorFoo.Tests
             ScriptTables(V1, V3);
             Run("/t:apply=2020010100000000002");
             Assert.Equal(new[] { "T1" }, Tables());
-            Assert.Equal(new[] { "0", V1, V2 }, Query(Path.Combine(_db, "MigratorFooExample.db"), "select version from SchemaVersion order by version"));
+            Assert.Equal(new[] { "0", V1, V2 }, Example("select version from SchemaVersion order by version"));
             Run("/t:remove-pending");
             Assert.Equal(new[] { V1, V2 }, Scripts("Down").OrderBy(v => v));
         }
@@ -201,10 +206,10 @@ namespace MigratorFoo.Tests
             Run("/t:rollback=2020010100000000001");
             Assert.Equal(new[] { "T1" }, Tables());
             Run("/t:apply");
-            Query(Path.Combine(_db, "MigratorFooExample.db"), "insert into [T1] values (2)");
+            Example("insert into [T1] values (2)");
             Run("/t:reset");
             Assert.Equal(new[] { "T1", "T2", "T3" }, Tables());
-            Assert.Equal(new[] { "1" }, Query(Path.Combine(_db, "MigratorFooExample.db"), "select x from T1"));
+            Assert.Equal(new[] { "1" }, Example("select x from T1"));
         }
 
         [Fact]
@@ -230,7 +235,7 @@ namespace MigratorFoo.Tests
             foreach (var nuke in new[] { new[] { "/force" }, new[] { "/m:Data Source=127.0.0.1,14330;Initial Catalog=master;User ID=sa;Password=x", "/force" }, new string[0] })
             {
                 Run("/t:apply");
-                Query(Path.Combine(_db, "MigratorFooExample.db"), "create table Junk (x int)");
+                Example("create table Junk (x int)");
                 Run(0, "y\n", _folder, nuke.Append("/t:nuke").ToArray());
                 Assert.Equal(new[] { "T1" }, Tables());
             }
