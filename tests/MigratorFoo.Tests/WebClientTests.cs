@@ -76,6 +76,11 @@ namespace MigratorFoo.Tests
             var done = new TaskCompletionSource<WebRequestResult>();
             client.UploadStringAsync(new Uri(_baseUri + "save"), "{\"a\":1}", done.SetResult);
             Assert.Equal("POST application/json {\"a\":1}", Await(done).ServerResponse);
+
+            _handler = c => Reply(c, 201, "made");
+            var created = new TaskCompletionSource<WebRequestResult>();
+            client.UploadStringAsync(new Uri(_baseUri + "save"), "{}", created.SetResult, e => created.SetException(new Exception("error")));
+            Assert.Equal(HttpStatusCode.Created, Await(created).StatusCode);
         }
 
         [Fact]
@@ -111,6 +116,24 @@ namespace MigratorFoo.Tests
             Thread.Sleep(500);
             Assert.Equal(1, canceled);
             Assert.Equal(0, completed);
+        }
+
+        [Fact]
+        public void CancelWithoutAnErrorCallbackAbortsTheRequest()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var op = new WebRequestClient().UploadStringAsync(new Uri("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/slow"), "data");
+            using (var connection = server.AcceptTcpClient())
+            {
+                var stream = connection.GetStream();
+                stream.ReadTimeout = 10000;
+                stream.Read(new byte[4096], 0, 4096);
+                op.Cancel();
+                stream.CopyTo(Stream.Null);
+            }
+
+            server.Stop();
         }
     }
 }

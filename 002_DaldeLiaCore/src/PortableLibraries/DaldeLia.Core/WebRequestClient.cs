@@ -103,7 +103,7 @@ namespace DaldeLia.Core
                 responseData = reader.ReadToEnd();
             }
 
-            if (response.StatusCode != HttpStatusCode.OK)
+            if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
             {
                 if (errorCallback != null)
                 {
@@ -127,7 +127,7 @@ namespace DaldeLia.Core
                 if (errorCallback == null)
                 {
                     op.MarkAsComplete();
-                    throw;
+                    return;
                 }
 
                 var response = e.Response as HttpWebResponse;
@@ -156,7 +156,7 @@ namespace DaldeLia.Core
                 if (errorCallback == null)
                 {
                     op.MarkAsComplete();
-                    throw;
+                    return;
                 }
 
                 op.MarkAsComplete(() => errorCallback(new WebRequestError(e)));
@@ -235,7 +235,9 @@ namespace DaldeLia.Core
                     _cancelCallback();
                 }
 
+                var request = Request;
                 Request = null;
+                request.Abort();
             }
         }
     }
