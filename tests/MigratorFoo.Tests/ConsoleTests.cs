@@ -18,6 +18,7 @@ namespace MigratorFoo.Tests
         private readonly string _folder = Directory.CreateTempSubdirectory("migratorfoo").FullName;
         private readonly string _db;
         private Process _standIn;
+        private string _locale;
 
         public ConsoleTests()
         {
@@ -45,6 +46,11 @@ namespace MigratorFoo.Tests
             start.ArgumentList.Add(dll);
             args.ToList().ForEach(start.ArgumentList.Add);
             start.Environment["SQLSERVER_STANDIN_DIR"] = _db;
+            if (_locale != null)
+            {
+                start.Environment["LC_ALL"] = _locale;
+            }
+
             return Process.Start(start);
         }
 
@@ -156,6 +162,16 @@ namespace MigratorFoo.Tests
             Assert.Contains("No database migration changes found.", Run("/t:generate"));
             Assert.Single(Scripts("Up"));
             Assert.Equal(new[] { "Shop" }, Tables());
+        }
+
+        [Fact]
+        public void DatesAreWrittenInOneFormatWhateverTheCulture()
+        {
+            _locale = "th_TH.UTF-8";
+            Run("/t:generate");
+            var year = DateTime.UtcNow.Year.ToString();
+            Assert.StartsWith(year, Scripts("Up").Single());
+            Assert.StartsWith(year, Example("select createdat from SchemaVersion").Single());
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace DaldeLia.Nhib.MigratorFoo
             }
 
             // find the directory part of the path and make sure it exists.
-            var directoryPath = buildConfigPathWithToken.Substring(0, buildConfigPathWithToken.IndexOf("{config}"));
+            var directoryPath = buildConfigPathWithToken.Substring(0, buildConfigPathWithToken.IndexOf("{config}", StringComparison.Ordinal));
             if (!Directory.Exists(directoryPath))
             {
                 return defaultPathString;

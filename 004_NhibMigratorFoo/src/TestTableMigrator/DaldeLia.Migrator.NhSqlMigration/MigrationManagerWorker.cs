@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -213,7 +214,7 @@ namespace DaldeLia.Nhib.MigratorFoo
             
             this.EnsureFolders();
             
-            var newVersion = DateTime.UtcNow.ToString(VersionFormat);
+            var newVersion = DateTime.UtcNow.ToString(VersionFormat, CultureInfo.InvariantCulture);
             _logger.Debug("Generating scripts for migration: " + newVersion);
             var dbScripts = this.Generator.GenerateMigration();
 
@@ -403,9 +404,10 @@ namespace DaldeLia.Nhib.MigratorFoo
                         primary key (version)
                       );
                       INSERT INTO {0}
-                      VALUES ('0', '{1}');
+                      VALUES ('0', :createdAt);
                   END"
-                , this.Configuration.SchemaVersionTableName, DateTime.UtcNow));
+                , this.Configuration.SchemaVersionTableName));
+            query.SetDateTime("createdAt", DateTime.UtcNow);
             query.ExecuteUpdate();
         }
 
