@@ -191,10 +191,11 @@ namespace MigratorFoo.Tests
         [Fact]
         public void ApplyRunsScriptsInVersionOrderUpToAVersionAndRemovePendingDeletesTheRest()
         {
-            Script(V2, "alter table [T1] add y int;", "");
+            Script(V2, "alter table [T1] add y varchar(9);\nGO\ninsert into [T1] values (1, 'GOLD');", "");
             ScriptTables(V1, V3);
             Run("/t:apply=2020010100000000002");
             Assert.Equal(new[] { "T1" }, Tables());
+            Assert.Equal(new[] { "GOLD" }, Example("select y from T1"));
             Assert.Equal(new[] { "0", V1, V2 }, Example("select version from SchemaVersion order by version"));
             Run("/t:remove-pending");
             Assert.Equal(new[] { V1, V2 }, Scripts("Down").OrderBy(v => v));
@@ -226,6 +227,10 @@ namespace MigratorFoo.Tests
             Run("/t:reset");
             Assert.Equal(new[] { "T1", "T2", "T3" }, Tables());
             Assert.Equal(new[] { "1" }, Example("select x from T1"));
+            Script("20200101_000000_00004", "create index [IX_T1] on [T1] (x);", "");
+            Run("/t:apply");
+            Run("/t:reset");
+            Assert.Equal(new[] { "T1", "T2", "T3" }, Tables());
         }
 
         [Fact]

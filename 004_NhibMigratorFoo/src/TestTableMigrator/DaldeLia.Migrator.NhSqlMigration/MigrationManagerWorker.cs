@@ -422,7 +422,6 @@ namespace DaldeLia.Nhib.MigratorFoo
             if (string.IsNullOrEmpty(script))
             {
                 this._logger.Info(string.Format("Skipping empty migration file: {0}", filePath));
-                return;
             }
 
             this._logger.Info(string.Format("Applying migration: {0}{1}{2}", filePath, Environment.NewLine, script));
@@ -432,7 +431,7 @@ namespace DaldeLia.Nhib.MigratorFoo
                 {
                     this._logger.Debug("Ensuring schema table...");
                     this.EnsureSchemaVersionTable(session);
-                    var subScripts = script.Split(new string[] { "GO" }, StringSplitOptions.RemoveEmptyEntries);
+                    var subScripts = System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline).Where(x => !string.IsNullOrWhiteSpace(x));
 
                     foreach (var subScript in subScripts)
                     {
