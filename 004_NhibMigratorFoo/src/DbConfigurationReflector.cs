@@ -38,9 +38,9 @@ namespace DaldeLia.Nhib.MigratorFoo
                 // iterate through all properties of each Configuration fixture class
                 var properties = default(PropertyInfo[]);
                 var configs = new Dictionary<string, Configuration>();
-                foreach (var fxture in dbConfigTypes)
+                foreach (var fixture in dbConfigTypes)
                 {
-                    properties = fxture.GetProperties();
+                    properties = fixture.GetProperties();
 
                     foreach (var prop in properties)
                     {
@@ -137,10 +137,10 @@ namespace DaldeLia.Nhib.MigratorFoo
 
             // iterate through all properties of each Configuration fixture class
             var configs = new List<DbConfiguration>();
-            foreach (var fxture in dbConfigTypes)
+            foreach (var fixture in dbConfigTypes)
             {
                 // find nhibernate config file in this fixture
-                var properties = fxture.GetProperties();
+                var properties = fixture.GetProperties();
 
                 configs.AddRange(from p in properties
                                  where p.PropertyType.Equals(typeof(Configuration))

@@ -26,12 +26,12 @@ namespace DaldeLia.Nhib.MigratorFoo
                 throw new InvalidOperationException("No database configurations found.");
             }
 
-            var script = new SchemaUpdate(Config);
+            var schemaUpdate = new SchemaUpdate(Config);
 
             var schemaBuilder = new StringBuilder();
             var downBuilder = new StringBuilder();
 
-            script.Execute(
+            schemaUpdate.Execute(
                            s =>
                            {
                                _log.Info("Up Script Part: " + Environment.NewLine + s);

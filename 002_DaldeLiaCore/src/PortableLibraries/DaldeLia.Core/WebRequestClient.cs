@@ -93,9 +93,9 @@ namespace DaldeLia.Core
             });
         }
 
-        private static void ProcessWebResponse(IAsyncResult asynResult, WebRequestClientOperation op, Action<WebRequestResult> completedCallback, Action<WebRequestError> errorCallback, HttpWebRequest request)
+        private static void ProcessWebResponse(IAsyncResult asyncResult, WebRequestClientOperation op, Action<WebRequestResult> completedCallback, Action<WebRequestError> errorCallback, HttpWebRequest request)
         {
-            var response = (HttpWebResponse)request.EndGetResponse(asynResult);
+            var response = (HttpWebResponse)request.EndGetResponse(asyncResult);
             string responseData;
             using (var stream = response.GetResponseStream())
             using (var reader = new StreamReader(stream))
