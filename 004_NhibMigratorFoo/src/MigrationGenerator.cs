@@ -48,13 +48,11 @@ namespace DaldeLia.Nhib.MigratorFoo
                            },
                            false);
 
-            var migration = new MigrationScript
+            return new MigrationScript
             {
                 UpScript = schemaBuilder.ToString(),
                 DownScript = downBuilder.ToString()
             };
-
-            return migration;
         }
     }
 }

@@ -344,8 +344,7 @@ namespace DaldeLia.Nhib.MigratorFoo
         private static UInt64 ParseVersionFromFilePath(string filePath)
         {
             var filename = Path.GetFileNameWithoutExtension(filePath);
-            var ret = ParseVersion(filename);
-            return ret;
+            return ParseVersion(filename);
         }
 
         private static string PrettyPrintVersion(string version)

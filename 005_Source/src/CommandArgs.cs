@@ -110,7 +110,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
         public static IDictionary<string, string> ParseCommandArgs(string[] args, char prefix = '/', char equalSymbol = '=',
                                                                    bool commandsToLowerInvariant = true, bool valuesToLowerInvariant = false)
         {
-            var commandArgs = args
+            return args
                 .Where(s => s.StartsWith(prefix.ToString()))
                 .Select(s => s.Substring(1).Split(new[] { equalSymbol }, 2))
                 .Where(x =>
@@ -128,7 +128,6 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
                               x => valuesToLowerInvariant
                                        ? x.Length == 2 ? x[1].ToLowerInvariant() : string.Empty
                                        : x.Length == 2 ? x[1] : string.Empty);
-            return commandArgs;
         }
 
         /// <summary>

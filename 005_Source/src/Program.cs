@@ -137,8 +137,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
 
         private static int RunTarget(CommandArgs inputs, MigrationManagerWorker manager)
         {
-            string target = inputs.Target;
-            switch (target)
+            switch (inputs.Target)
             {
                 case CommandArgs.TargetCommands.Generate:
                     RunGen(manager);

@@ -17,8 +17,7 @@ namespace DaldeLia.SqlServer {
             using (StringReader sr = new StringReader(str)) {
                 using (XmlTextReader xr = new XmlTextReader(sr)) {
                     xr.XmlResolver = null;
-                    var sqlxml = new SqlXml(xr);
-                    return sqlxml;
+                    return new SqlXml(xr);
                 }
             }
         }

@@ -17,9 +17,7 @@ namespace DaldeLia.Nhib
 
 		public override object Get(DbDataReader rs, int index, ISessionImplementor session)
 		{
-			object temp = rs[index];
-
-			int enumOrdinal = Convert.ToInt32(temp);
+			int enumOrdinal = Convert.ToInt32(rs[index]);
 
 			return EnumerationBase<T, int>.FromValue(enumOrdinal);
 		}
@@ -48,7 +46,7 @@ namespace DaldeLia.Nhib
 
 		public override void Set(DbCommand cmd, object value, int index, ISessionImplementor session)
 		{
-			var parm = (IDataParameter) cmd.Parameters[index];
+			var parm = cmd.Parameters[index];
 			var val = (Enumeration<T>) value;
 			parm.Value = null == val ? -1 : val.Value;
 		}

@@ -68,14 +68,12 @@ namespace DaldeLia.Core
 
         public static TEnum FromValue(TValue value)
         {
-            var matchingItem = Parse(value, "value", item => item.Value.Equals(value));
-            return matchingItem;
+            return Parse(value, "value", item => item.Value.Equals(value));
         }
 
         public static TEnum FromDisplayName(string displayName)
         {
-            var matchingItem = Parse(displayName, "display name", item => item.DisplayName == displayName);
-            return matchingItem;
+            return Parse(displayName, "display name", item => item.DisplayName == displayName);
         }
 
         private static TEnum Parse<TK>(TK value, string description, Func<TEnum, bool> predicate)
@@ -84,7 +82,7 @@ namespace DaldeLia.Core
 
             if (matchingItem == null)
             {
-                var message = string.Format("'{0}' is not a valid {1} in {2}", new object[] { value, description, typeof(TEnum) });
+                var message = string.Format("'{0}' is not a valid {1} in {2}", value, description, typeof(TEnum));
                 throw new ArgumentOutOfRangeException(nameof(value), message);
             }
 

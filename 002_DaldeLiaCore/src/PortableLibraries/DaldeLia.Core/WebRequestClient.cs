@@ -43,8 +43,7 @@ namespace DaldeLia.Core
 
         private static WebRequestClientOperation BuildOp(HttpWebRequest request, Action cancelCallback = null)
         {
-            var op = new WebRequestClientOperation(request, cancelCallback);
-            return op;
+            return new WebRequestClientOperation(request, cancelCallback);
         }
 
         private static void ExecuteDownloadInternal(
@@ -180,7 +179,7 @@ namespace DaldeLia.Core
                 throw new ArgumentNullException(nameof(method));
             }
 
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.CreateHttp(BuildRequestUri(uri));
+            HttpWebRequest httpWebRequest = WebRequest.CreateHttp(BuildRequestUri(uri));
             httpWebRequest.SetHeaders(_headers);
             httpWebRequest.Method = method;
 

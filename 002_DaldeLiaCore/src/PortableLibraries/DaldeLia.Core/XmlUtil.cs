@@ -28,8 +28,7 @@ namespace DaldeLia.Core
             {
                 if (ser.CanDeserialize(reader))
                 {
-                    var deserialized = ser.Deserialize(reader);
-                    return deserialized as T;
+                    return ser.Deserialize(reader) as T;
                 }
 
                 return null;
