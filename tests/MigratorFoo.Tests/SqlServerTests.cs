@@ -16,11 +16,13 @@ namespace MigratorFoo.Tests
             Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", Directory.CreateTempSubdirectory("standin").FullName);
         }
 
-        [Fact]
-        public void NukeDropsAndRecreatesTheDatabase()
+        [Theory]
+        [InlineData("nuked")]
+        [InlineData("O'Nuked")]
+        public void NukeDropsAndRecreatesTheDatabase(string name)
         {
             using (var listener = new TdsListener(0))
-            using (var connection = new StandInConnection { ConnectionString = "Initial Catalog=nuked" })
+            using (var connection = new StandInConnection { ConnectionString = "Initial Catalog=" + name })
             {
                 connection.Open();
                 using (var command = connection.CreateCommand())
@@ -30,9 +32,9 @@ namespace MigratorFoo.Tests
                 }
                 connection.Close();
 
-                DbTestingUtil.NukeMsSqlDatabase("nuked", "Data Source=127.0.0.1," + listener.Port + ";Initial Catalog=master;User ID=sa;Password=x");
+                DbTestingUtil.NukeMsSqlDatabase(name, "Data Source=127.0.0.1," + listener.Port + ";Initial Catalog=master;User ID=sa;Password=x");
 
-                Assert.Equal(0, new FileInfo(StandInDatabases.PathOf("nuked")).Length);
+                Assert.Equal(0, new FileInfo(StandInDatabases.PathOf(name)).Length);
             }
         }
 

@@ -11,7 +11,7 @@ namespace DaldeLia.SqlServer {
                     cn.Open();
                     using (var cmd = cn.CreateCommand()) {
                         var literalName = (dbName ?? string.Empty).Replace("'", "''");
-                        var identifierName = (dbName ?? string.Empty).Replace("]", "]]").Replace("'", "''");
+                        var identifierName = (dbName ?? string.Empty).Replace("]", "]]");
                         cmd.CommandText = @"if DB_ID('{0}') is not null
 ALTER DATABASE [{1}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
 
