@@ -75,10 +75,11 @@ namespace DaldeLia.Core
                 {
                     SafeWebExecute(op, errorCallback, () =>
                     {
-                        Stream stream = request.EndGetRequestStream(ar);
-                        var bytes = Encoding.UTF8.GetBytes(data);
-                        stream.Write(bytes, 0, bytes.Length);
-                        stream.Dispose();
+                        using (Stream stream = request.EndGetRequestStream(ar))
+                        {
+                            var bytes = Encoding.UTF8.GetBytes(data);
+                            stream.Write(bytes, 0, bytes.Length);
+                        }
 
                         SafeWebExecute(op, errorCallback, () =>
                         {
@@ -140,10 +141,13 @@ namespace DaldeLia.Core
                 HttpStatusCode status = response.StatusCode;
                 try
                 {
-                    Stream stream = response.GetResponseStream();
-                    var reader = new StreamReader(stream);
-                    string responseData = reader.ReadToEnd();
-                    op.MarkAsComplete(() => errorCallback(new WebRequestError(response.StatusCode, responseData, e)));
+                    using (response)
+                    using (Stream stream = response.GetResponseStream())
+                    using (var reader = new StreamReader(stream))
+                    {
+                        string responseData = reader.ReadToEnd();
+                        op.MarkAsComplete(() => errorCallback(new WebRequestError(response.StatusCode, responseData, e)));
+                    }
                 }
                 catch (Exception)
                 {
