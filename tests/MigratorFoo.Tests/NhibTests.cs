@@ -106,6 +106,8 @@ namespace MigratorFoo.Tests
             var mapping = Config.GetClassMapping(typeof(Gadget));
             Assert.IsType<EnumerationType<Color>>(mapping.GetProperty("Color").Type);
             Assert.IsType<SymbolEnumerationType<Unit>>(mapping.GetProperty("Unit").Type);
+            Assert.Same(Color.Blue, ((NullableType)mapping.GetProperty("Color").Type).FromStringValue("2"));
+            Assert.Same(Unit.Metre, ((NullableType)mapping.GetProperty("Unit").Type).FromStringValue("m"));
             Assert.IsType<Int32Type>(mapping.GetProperty("Count").Type);
             Assert.IsType<StringType>(mapping.GetProperty("Name").Type);
             Assert.DoesNotContain(mapping.PropertyIterator, p => p.Name == "Label");

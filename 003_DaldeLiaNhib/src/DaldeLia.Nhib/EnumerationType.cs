@@ -36,7 +36,7 @@ namespace DaldeLia.Nhib
 
 		public override object FromStringValue(string xml)
 		{
-			return int.Parse(xml);
+			return EnumerationBase<T, int>.FromValue(int.Parse(xml));
 		}
 
 		public override string Name

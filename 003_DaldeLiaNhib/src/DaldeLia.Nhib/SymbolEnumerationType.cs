@@ -32,7 +32,7 @@ namespace DaldeLia.Nhib
 
 		public override object FromStringValue(string xml)
 		{
-			return xml;
+			return EnumerationBase<T, string>.FromValue(xml);
 		}
 
 		public override string Name
