@@ -47,7 +47,7 @@ namespace DaldeLia.Nhib.MigratorFoo
                         if (prop.PropertyType.Equals(typeof(Configuration)))
                         {
                             var cfgValue = (Configuration)prop.GetValue(null, null);
-                            configs.Add(prop.Name, cfgValue);
+                            configs.TryAdd(prop.Name, cfgValue);
                         }
                     }
                 }
@@ -124,6 +124,7 @@ namespace DaldeLia.Nhib.MigratorFoo
 
         public IEnumerable<DbConfiguration> GetAllConfigurations()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
             var assembly = Assembly.LoadFrom(_configAssemblyPath);
@@ -146,7 +147,7 @@ namespace DaldeLia.Nhib.MigratorFoo
                                  where p.PropertyType.Equals(typeof(Configuration))
                                  let attr = Attribute.GetCustomAttribute(p, typeof(DbConfigurationAttribute)) as DbConfigurationAttribute
                                  let isDefault = attr != null && attr.IsDefault
-                                 let name = attr == null ? p.Name : attr.Name
+                                 let name = attr == null || attr.Name == null ? p.Name : attr.Name
                                  let nhibConfig = (Configuration)p.GetValue(null, null)
                                  select new DbConfiguration { NhibConfig = nhibConfig, IsDefault = isDefault, Name = name });
             }
@@ -156,6 +157,7 @@ namespace DaldeLia.Nhib.MigratorFoo
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
         }
     }
 }

@@ -195,6 +195,7 @@ namespace DaldeLia.Nhib.MigratorFoo
         public void Dispose()
         {
             DestroySessionFactory();
+            this.DbConfigurationReflector.Dispose();
         }
 
         public void Generate(bool force = false)
@@ -247,7 +248,7 @@ namespace DaldeLia.Nhib.MigratorFoo
         public void Nuke(string masterConnectionString)
         {
             string dbConnectionString = ActiveDbConfig.GetProperty("connection.connection_string");
-            var match = System.Text.RegularExpressions.Regex.Match(dbConnectionString, @"Initial Catalog=([^;]+);", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var match = System.Text.RegularExpressions.Regex.Match(dbConnectionString, @"Initial Catalog=([^;]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             var dbName = match.Groups[1].Value;
 
             // Not going to concern myself with generic SQL for now...
@@ -256,7 +257,7 @@ namespace DaldeLia.Nhib.MigratorFoo
             // Make the assumption that the master connection works
             if (string.IsNullOrWhiteSpace(masterConnectionString))
             {
-                masterConnectionString = System.Text.RegularExpressions.Regex.Replace(dbConnectionString, string.Format(@"Initial Catalog={0};", dbName), @"Initial Catalog=master;", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                masterConnectionString = System.Text.RegularExpressions.Regex.Replace(dbConnectionString, string.Format(@"Initial Catalog={0}", dbName), @"Initial Catalog=master", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 Console.WriteLine("Assuming master connection string:");
                 Console.WriteLine(masterConnectionString);
             }
@@ -323,6 +324,11 @@ namespace DaldeLia.Nhib.MigratorFoo
 
             var lastVersion = this.LastAppliedVersion;
             var scriptFile = files.Where(f => ParseVersionFromFilePath(f) == lastVersion).FirstOrDefault();
+            if (scriptFile == null)
+            {
+                _logger.WarnFormat("No down script for version {0}: nothing to undo.", lastVersion);
+                return;
+            }
 
             this.ExecuteDownMigration(scriptFile);
         }

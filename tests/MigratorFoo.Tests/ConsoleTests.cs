@@ -6,11 +6,29 @@ using System.Linq;
 using DaldeLia.Nhib.MigratorFoo;
 using DaldeLia.Nhib.MigratorFoo.Console;
 using Microsoft.Data.Sqlite;
+using Configuration = NHibernate.Cfg.Configuration;
 using SqlServerStandIn;
 using Xunit;
 
 namespace MigratorFoo.Tests
 {
+    [DbConfigurationFixture]
+    public class TailConfigurations
+    {
+        public static int Port;
+
+        [DbConfiguration(isDefault: true)]
+        public static Configuration Tail
+        {
+            get
+            {
+                return new Configuration().SetProperty("dialect", "NHibernate.Dialect.MsSql2008Dialect")
+                    .SetProperty("connection.driver_class", typeof(SqlServerStandInDriver).AssemblyQualifiedName)
+                    .SetProperty("connection.connection_string", "Data Source=127.0.0.1," + Port + ";Initial Catalog=MigratorFooTail");
+            }
+        }
+    }
+
     public class ConsoleTests : IDisposable
     {
         private const string V1 = "20200101_000000_00001", V2 = "20200101_000000_00002", V3 = "20200101_000000_00003";
@@ -216,6 +234,7 @@ namespace MigratorFoo.Tests
         {
             ScriptTables(V1, V2, V3);
             Script(V1, "create table [T1] (x int); insert into [T1] values (1);", "drop table [T1];");
+            Assert.Contains("nothing to undo", Run("/t:undo"));
             Run("/t:apply");
             Run("/t:undo");
             Assert.Equal(new[] { "T1", "T2" }, Tables());
@@ -260,6 +279,25 @@ namespace MigratorFoo.Tests
                 Run(0, "y\n", _folder, nuke.Append("/t:nuke").ToArray());
                 Assert.Equal(new[] { "T1" }, Tables());
             }
+        }
+
+        [Fact]
+        public void NukeTakesTheCatalogThatEndsTheConnectionStringAndNamesFromTheProperty()
+        {
+            var database = StandInDatabases.PathOf("MigratorFooTail");
+            using (var listener = new TdsListener(0))
+            {
+                TailConfigurations.Port = listener.Port;
+                ScriptTables(V1);
+                Query(database, "create table Junk (x int)");
+                using (var worker = new MigrationManagerWorker(new MigrationConfiguration { DbConfigAssemblyPath = typeof(TailConfigurations).Assembly.Location, UpScriptsDirectory = _folder + "/Up", DownScriptsDirectory = _folder + "/Down" }))
+                {
+                    Assert.Equal(new[] { "Tail" }, worker.DbConfigNames);
+                    worker.Nuke(null);
+                }
+            }
+
+            Assert.Equal(new[] { "T1" }, Query(database, "select name from sqlite_master where type = 'table' and name <> 'SchemaVersion'"));
         }
 
         [Fact]
