@@ -10,7 +10,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
     public class CommandArgs
     {
         //drop public for now, only used from main
-        private const string BuildConfigCommand = "buildConfig";
+        private const string BuildConfigCommand = "buildconfig";
 
         //drop public for now, only used from main
         private const string ConfigNameCommand = "n";
@@ -83,6 +83,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
                 BuildConfig = ToLower(commandArgs.FirstOrDefault(x => x.Key == BuildConfigCommand).Value),
                 Verbose = commandArgs.Any(x => x.Key == VerboseCommand),
                 Force = commandArgs.Any(x => x.Key == ForceCommand),
+                Version = ulong.MaxValue,
             };
 
             if (!string.IsNullOrWhiteSpace(inputs.Target))

@@ -140,8 +140,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
             switch (inputs.Target)
             {
                 case CommandArgs.TargetCommands.Generate:
-                    RunGen(manager);
-                    break;
+                    return RunGen(manager);
                 case CommandArgs.TargetCommands.Regen:
                     RunReGen(manager, inputs);
                     break;
@@ -158,7 +157,7 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
                     manager.ApplyAll();
                     break;
                 case CommandArgs.TargetCommands.Rollback:
-                    if (inputs.Version > 0)
+                    if (inputs.Version != ulong.MaxValue)
                         manager.Rollback(inputs.Version);
                     else
                         manager.Undo();
@@ -202,14 +201,15 @@ namespace DaldeLia.Nhib.MigratorFoo.Console
             }
         }
 
-        private static void RunGen(MigrationManagerWorker manager)
+        private static int RunGen(MigrationManagerWorker manager)
         {
             if (manager.HasPendingMigrations)
             {
                 System.Console.Error.WriteLine("You have pending migrations, remove them.");
-                return;
+                return -1;
             }
             manager.Generate(false);
+            return 0;
         }
 
         private static void RunReGen(MigrationManagerWorker manager, CommandArgs inputs)

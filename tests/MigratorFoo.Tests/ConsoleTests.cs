@@ -155,8 +155,10 @@ namespace MigratorFoo.Tests
             var elsewhere = Directory.CreateTempSubdirectory().FullName;
             Run(0, "", elsewhere, "/c:" + _folder + "/migratorfoo.xml", "/t:generate");
             Assert.Single(Scripts("Up"));
-            WriteConfig(elsewhere, "./Missing.dll");
-            Assert.Contains("Database config assembly doesn't exist", Run(255, "", elsewhere, "/t:list-dbconfigs"));
+            WriteConfig(elsewhere, "./bin/{config}/Missing.dll");
+            var missing = Run(255, "", elsewhere, "/t:list-dbconfigs", "/buildConfig:gone");
+            Assert.Contains("Database config assembly doesn't exist", missing);
+            Assert.Contains("/bin/gone/Missing.dll", missing);
         }
 
         [Fact]
@@ -175,7 +177,7 @@ namespace MigratorFoo.Tests
             Run("/t:generate");
             Assert.Contains("create table [Shop]", File.ReadAllText(Directory.GetFiles(_folder + "/Up")[0]));
             Assert.Equal("drop table [Shop];", File.ReadAllText(Directory.GetFiles(_folder + "/Down")[0]).Trim());
-            Assert.Contains("You have pending migrations", Run("/t:generate"));
+            Assert.Contains("You have pending migrations", Run(255, "", _folder, "/t:generate"));
             Run("/t:apply");
             Assert.Contains("No database migration changes found.", Run("/t:generate"));
             Assert.Single(Scripts("Up"));
@@ -250,6 +252,8 @@ namespace MigratorFoo.Tests
             Run("/t:apply");
             Run("/t:reset");
             Assert.Equal(new[] { "T1", "T2", "T3" }, Tables());
+            Run("/t:rollback=0");
+            Assert.Empty(Tables());
         }
 
         [Fact]
